@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using CrossInput.Platform;
 
 internal sealed class GtkContext : SynchronizationContext
 {
@@ -35,4 +36,57 @@ internal sealed class GtkContext : SynchronizationContext
     /// Static, so the delegate handed to native code stays alive.
     /// </summary>
     private static readonly Gtk.Source Dispatch = new(Invoke);
+}
+
+internal class Program
+{
+    /// <summary>
+    /// GCmesh [--preview] [--page Overview|Devices|Displays|Input|Startup|Security|Account]
+    /// [--theme dark|light]. Exits 1 without a display or while another instance holds the user
+    /// session.
+    /// </summary>
+    private static int Main(string[] args)
+    {
+        bool preview = false;
+        WorkspacePage page = WorkspacePage.Overview;
+        string? theme = null;
+        for (int index = 0; index < args.Length; index++)
+        {
+            string? value = index + 1 < args.Length ? args[index + 1] : null;
+            if (args[index] == "--preview") preview = true;
+            else if (args[index] == "--page" && Enum.TryParse(value, true, out page) && Enum.IsDefined(page)) index++;
+            else if (args[index] == "--theme" && value is "dark" or "light") { theme = value; index++; }
+            else
+            {
+                Console.Error.WriteLine("Usage: GCmesh [--preview] [--page Overview|Devices|Displays|Input|Startup|Security|Account] [--theme dark|light]");
+                return 2;
+            }
+        }
+        X11.Init();
+        if (Gtk.gtk_init_check(0, 0) == 0)
+        {
+            Console.Error.WriteLine("GCmesh needs an X display: set DISPLAY to an Xorg session.");
+            return 1;
+        }
+        var context = new GtkContext();
+        SynchronizationContext.SetSynchronizationContext(context);
+        LinuxClipboard.Initialize();
+        LinuxInstanceLease? lease = null;
+        try
+        {
+            if (!preview) lease = new LinuxInstanceLease("instance");
+        }
+        catch (System.IO.IOException error)
+        {
+            Console.Error.WriteLine(error.Message);
+            return 1;
+        }
+        using (lease)
+        using (new LinuxDesktopSession())
+        {
+            new MainWindow(context, preview, page, theme);
+            Gtk.gtk_main();
+        }
+        return 0;
+    }
 }

@@ -51,7 +51,7 @@ internal sealed class WorkspaceStyle : IDisposable {
         definitions += "\n@define-color gc_selected rgba(255,122,26," + (Dark ? "0.12" : "0.10") + ");\n" + stylesheet;
         // CSS url() needs an absolute URI. Uri also escapes spaces in the install path.
         string logo = new Uri(Path.Combine(AppContext.BaseDirectory, "workspace-logo.png")).AbsoluteUri;
-        definitions += "\n.gcmesh-workspace .workspace-logo { background-image: url(\"" + logo + "\"); }";
+        definitions += "\n.quamelia-workspace .workspace-logo { background-image: url(\"" + logo + "\"); }";
         // Load failures are logged rather than thrown because Reload also runs from signal
         // callbacks.
         if (Gtk.gtk_css_provider_load_from_data(provider, definitions, -1, out nint error) == 0) {

@@ -42,6 +42,8 @@ internal static class AppNative
     [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     internal static extern void ci_app_gate_free(nint gate);
     [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
+    internal static extern int ci_app_settings_version();
+    [DllImport(Library, CallingConvention = CallingConvention.Cdecl)]
     internal static extern nint ci_app_settings_load([MarshalAs(UnmanagedType.LPUTF8Str)] string path, [Out] byte[] output, nuint capacity);
     [DllImport(Library, CallingConvention = CallingConvention.Cdecl)][return: MarshalAs(UnmanagedType.I1)]
     internal static extern bool ci_app_settings_save([MarshalAs(UnmanagedType.LPUTF8Str)] string path, byte[] json, nuint length);

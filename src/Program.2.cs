@@ -1,6 +1,0 @@
-/// <summary>
-/// Declares no members of its own.
-/// </summary>
-internal class Program
-{
-}
