@@ -19,6 +19,40 @@ internal static class TestEnvironment {
         Environment.SetEnvironmentVariable("QUAMELIA_ACCOUNT_ORIGIN", "http://127.0.0.1:1/");
     }
 
+    static CrossInput.Platform.LinuxDesktopSession? session;
+
+    /// <summary>
+    /// The desktop session poll that the program starts in Main, started once for the tests.
+    /// </summary>
+    internal static void DesktopSession() {
+        session ??= new CrossInput.Platform.LinuxDesktopSession();
+        WaitFor(() => CrossInput.Platform.LinuxDesktopSession.AllowsInput);
+    }
+
+    /// <summary>
+    /// A model paired with the peer through both approvals, with the peer selected.
+    /// </summary>
+    internal static async Task<WindowsAppModel> PairedModel(PeerProcess peer, string? settings = null) {
+        var model = new WindowsAppModel(new InlineContext(), false, Path.Combine(settings ?? Folder(), "settings.json"), "http://127.0.0.1:1/");
+        model.BeginPair(null, false);
+        WaitFor(() => System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(point => point.Port == 49056));
+        peer.Send("pair 127.0.0.1:49056");
+        peer.Expect("code ");
+        WaitFor(() => model.Pairing.Stage == "compare");
+        peer.Send("yes");
+        model.Approve(true);
+        peer.Expect("paired");
+        WaitFor(() => !model.PairingBusy);
+        await model.SelectPeerAsync(peer.Id);
+        return model;
+    }
+
+    /// <summary>
+    /// Opens the licence gate for the tests' own runs; nothing in the program can.
+    /// </summary>
+    internal static void OpenLicence(WindowsAppModel model) =>
+        model.Account.License.Access.Replace(new DesktopLicenseState("active", (ulong)DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds(), true, true, ""));
+
     internal static string Folder() => Directory.CreateTempSubdirectory("case-").FullName;
 
     internal static bool WaitFor(Func<bool> condition, int milliseconds = 5000) {

@@ -1,0 +1,68 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// Runs stubs/peer, the other computer, and reads the lines it prints.
+/// </summary>
+internal sealed class PeerProcess : IDisposable {
+    readonly Process process;
+    readonly BlockingCollection<string> lines = [];
+    readonly List<string> seen = [];
+    internal string Id { get; }
+
+    internal PeerProcess(string? vault = null) {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+        foreach (string argument in new[] { Path.Combine(AppContext.BaseDirectory, "gcmesh-peer.dll"), "--vault", vault ?? Path.Combine(TestEnvironment.Folder(), "peer.vault") })
+            start.ArgumentList.Add(argument);
+        process = Process.Start(start)!;
+        process.OutputDataReceived += (_, line) => { if (line.Data is not null) lines.Add(line.Data); };
+        process.BeginOutputReadLine();
+        Id = Expect("ready ").Split(' ')[1];
+    }
+
+    internal void Send(string line) { process.StandardInput.WriteLine(line); process.StandardInput.Flush(); }
+
+    /// <summary>
+    /// The next printed line that starts with prefix; lines before it are skipped.
+    /// </summary>
+    internal string Expect(string prefix, int milliseconds = 10000) {
+        var deadline = Environment.TickCount64 + milliseconds;
+        while (lines.TryTake(out var line, (int)Math.Max(0, deadline - Environment.TickCount64))) {
+            seen.Add(line);
+            if (line.StartsWith(prefix)) return line;
+        }
+        throw new TimeoutException($"peer never printed '{prefix}'; it printed: {string.Join(" | ", seen.TakeLast(12))}");
+    }
+
+    public void Dispose() {
+        try { Send("quit"); process.WaitForExit(3000); } catch (IOException) { }
+        if (!process.HasExited) process.Kill();
+        process.Dispose();
+    }
+}
+
+/// <summary>
+/// Reads the X pointer of the test display.
+/// </summary>
+internal static class Pointer {
+    [DllImport("libX11.so.6")] static extern nint XOpenDisplay(nint name);
+    [DllImport("libX11.so.6")] static extern int XCloseDisplay(nint display);
+    [DllImport("libX11.so.6")] static extern nint XDefaultRootWindow(nint display);
+    [DllImport("libX11.so.6")] static extern int XQueryPointer(nint display, nint window, out nint root, out nint child, out int rootX, out int rootY, out int x, out int y, out uint mask);
+    [DllImport("libX11.so.6")] static extern int XQueryKeymap(nint display, byte[] keys);
+
+    internal static (int X, int Y, uint Buttons) Query() {
+        nint display = XOpenDisplay(0);
+        try {
+            XQueryPointer(display, XDefaultRootWindow(display), out _, out _, out int x, out int y, out _, out _, out uint mask);
+            return (x, y, mask);
+        } finally { XCloseDisplay(display); }
+    }
+
+    internal static bool KeyDown(int keycode) {
+        nint display = XOpenDisplay(0);
+        try { byte[] keys = new byte[32]; XQueryKeymap(display, keys); return (keys[keycode / 8] & (1 << (keycode % 8))) != 0; }
+        finally { XCloseDisplay(display); }
+    }
+}
