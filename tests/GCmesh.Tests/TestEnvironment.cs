@@ -9,8 +9,15 @@ using System.Runtime.CompilerServices;
 internal static class TestEnvironment {
     internal static string Root { get; } = Directory.CreateTempSubdirectory("gcmesh-tests-").FullName;
 
+    /// <summary>
+    /// Set, it keeps the window tests' window open that many seconds for a try by hand, in the XDG
+    /// folders the try sets.
+    /// </summary>
+    internal static int TrySeconds { get; } = int.TryParse(Environment.GetEnvironmentVariable("GCMESH_TRY_SECONDS"), out int seconds) ? seconds : 0;
+
     [ModuleInitializer]
     internal static void Initialize() {
+        if (TrySeconds > 0) return;
         foreach (var (name, folder) in new[] { ("XDG_CONFIG_HOME", "config"), ("XDG_DATA_HOME", "data"), ("XDG_RUNTIME_DIR", "run") }) {
             string path = Path.Combine(Root, folder);
             Directory.CreateDirectory(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
