@@ -57,8 +57,10 @@ internal static class TestEnvironment {
     /// <summary>
     /// Opens the licence gate for the tests' own runs; nothing in the program can.
     /// </summary>
-    internal static void OpenLicence(WindowsAppModel model) =>
+    internal static void OpenLicence(WindowsAppModel model) {
+        WaitFor(() => model.Account.License.State.DeviceKey.Length != 0);
         model.Account.License.Access.Replace(new DesktopLicenseState("active", (ulong)DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds(), true, true, ""));
+    }
 
     internal static string Folder() => Directory.CreateTempSubdirectory("case-").FullName;
 

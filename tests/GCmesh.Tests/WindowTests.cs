@@ -65,6 +65,8 @@ public class WindowTests {
             var context = Start();
             var window = new MainWindow(context, false, WorkspacePage.Overview, null);
             var model = Field<WindowsAppModel>(window, "model");
+            // The licence model's first local read closes the gate; the test opens it after that.
+            Assert.True(Pump(() => model.Account.License.State.DeviceKey.Length != 0));
             TestEnvironment.OpenLicence(model);
             if (peer is null) Pump(() => false, TestEnvironment.TrySeconds * 1000);
             else {
