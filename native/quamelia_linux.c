@@ -22,20 +22,22 @@ Display *gcm_x_open(void) { return XOpenDisplay(NULL); }
 void gcm_x_close(Display *display) { if (display) XCloseDisplay(display); }
 
 int gcm_x_capture(Display *display) {
-    int opcode, event, error, major = 2, minor = 0;
+    int opcode, event, error, major = 2, minor = 2;
     if (!XQueryExtension(display, "XInputExtension", &opcode, &event, &error) ||
         XIQueryVersion(display, &major, &minor) != Success || major < 2) return 0;
     if (!XTestQueryExtension(display, &event, &error, &major, &minor)) return 0;
     xi_opcode = opcode;
-    unsigned char bits[XIMaskLen(XI_LASTEVENT)] = {0};
-    XISetMask(bits, XI_RawMotion);
-    XISetMask(bits, XI_RawKeyPress);
-    XISetMask(bits, XI_RawKeyRelease);
-    XISetMask(bits, XI_RawButtonPress);
-    XISetMask(bits, XI_RawButtonRelease);
-    XISetMask(bits, XI_HierarchyChanged);
-    XIEventMask mask = {.deviceid = XIAllMasterDevices, .mask_len = sizeof bits, .mask = bits};
-    if (XISelectEvents(display, DefaultRootWindow(display), &mask, 1) != Success) return 0;
+    /* Raw input comes through the master devices; hierarchy changes only select on all devices. */
+    unsigned char raw[XIMaskLen(XI_LASTEVENT)] = {0}, hierarchy[XIMaskLen(XI_LASTEVENT)] = {0};
+    XISetMask(raw, XI_RawMotion);
+    XISetMask(raw, XI_RawKeyPress);
+    XISetMask(raw, XI_RawKeyRelease);
+    XISetMask(raw, XI_RawButtonPress);
+    XISetMask(raw, XI_RawButtonRelease);
+    XISetMask(hierarchy, XI_HierarchyChanged);
+    XIEventMask masks[2] = {{.deviceid = XIAllMasterDevices, .mask_len = sizeof raw, .mask = raw},
+                            {.deviceid = XIAllDevices, .mask_len = sizeof hierarchy, .mask = hierarchy}};
+    if (XISelectEvents(display, DefaultRootWindow(display), masks, 2) != Success) return 0;
     XFlush(display);
     return 1;
 }
@@ -48,24 +50,36 @@ int gcm_x_initial_state(Display *display, char keys[32], unsigned int *buttons) 
     return 1;
 }
 
-int gcm_x_grab(Display *display) {
-    Window root = DefaultRootWindow(display);
-    if (XGrabPointer(display, root, False, ButtonPressMask | ButtonReleaseMask | PointerMotionMask,
-                     GrabModeAsync, GrabModeAsync, None, None, CurrentTime) != GrabSuccess) return 0;
-    if (XGrabKeyboard(display, root, False, GrabModeAsync, GrabModeAsync, CurrentTime) != GrabSuccess) {
-        XUngrabPointer(display, CurrentTime);
-        XFlush(display);
-        return 0;
+/* XI2 grabs on the master devices: a core grab would keep the raw events from its own client. */
+static int grab_masters(Display *display, int grab) {
+    int count = 0, grabbed = 0, wanted = 0;
+    XIDeviceInfo *devices = XIQueryDevice(display, XIAllMasterDevices, &count);
+    unsigned char bits[XIMaskLen(XI_LASTEVENT)] = {0};
+    XISetMask(bits, XI_RawMotion);
+    XISetMask(bits, XI_RawKeyPress);
+    XISetMask(bits, XI_RawKeyRelease);
+    XISetMask(bits, XI_RawButtonPress);
+    XISetMask(bits, XI_RawButtonRelease);
+    XIEventMask mask = {.deviceid = XIAllMasterDevices, .mask_len = sizeof bits, .mask = bits};
+    for (int i = 0; i < count; i++) {
+        if (devices[i].use != XIMasterPointer && devices[i].use != XIMasterKeyboard) continue;
+        wanted++;
+        if (!grab) XIUngrabDevice(display, devices[i].deviceid, CurrentTime);
+        else if (XIGrabDevice(display, devices[i].deviceid, DefaultRootWindow(display), CurrentTime, None,
+                              GrabModeAsync, GrabModeAsync, False, &mask) == GrabSuccess) grabbed++;
     }
+    if (devices) XIFreeDeviceInfo(devices);
     XFlush(display);
-    return 1;
+    return grab && wanted > 0 && grabbed == wanted;
 }
 
-void gcm_x_release(Display *display) {
-    XUngrabKeyboard(display, CurrentTime);
-    XUngrabPointer(display, CurrentTime);
-    XFlush(display);
+int gcm_x_grab(Display *display) {
+    if (grab_masters(display, 1)) return 1;
+    grab_masters(display, 0);
+    return 0;
 }
+
+void gcm_x_release(Display *display) { grab_masters(display, 0); }
 
 /* 1 with input filled, 0 when nothing is pending, -1 when the input devices changed. */
 int gcm_x_next(Display *display, gcm_input *input) {

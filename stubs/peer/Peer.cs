@@ -230,7 +230,7 @@ static class Peer {
                     placements.Add(new JsonObject { ["display"] = new JsonObject { ["device_id"] = screen.device_id, ["display_id"] = screen.display_id }, ["x"] = left, ["y"] = 0, ["virtual_width"] = null, ["virtual_height"] = null });
                     left += (int)screen.width;
                 }
-                desk = new JsonObject { ["version"] = 1, ["revision"] = 1, ["epoch"] = 1, ["config"] = new JsonObject { ["version"] = 1, ["placements"] = placements, ["modifier_policy"] = "mac-shortcuts", ["scroll_scale_permille"] = 1000 }, ["editing"] = false };
+                desk = new JsonObject { ["version"] = 1, ["revision"] = 1UL, ["epoch"] = 1UL, ["config"] = new JsonObject { ["version"] = 1, ["placements"] = placements, ["modifier_policy"] = "mac-shortcuts", ["scroll_scale_permille"] = 1000 }, ["editing"] = false };
                 Core.ci_clipboard_peer(clipboard, message["caps"]!.GetValue<uint>());
                 Send(new { type = "hello", device_id = id, caps = 3, screens = new[] { new Screen(id, "mbp", "MacBook Pro", Width, Height, 2000) }, desk });
                 Say($"hello {message["device_id"]} screens {appScreens.Length}");
