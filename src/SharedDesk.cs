@@ -28,6 +28,7 @@ internal sealed record WindowsSourceOptions(bool Bidirectional);
 internal sealed class DeskCommands {
     readonly object sync = new();
     Func<object, bool>? send;
+    bool open;
     internal bool DraftRequested { get; private set; }
     internal bool DraftReady { get; private set; }
     internal bool Pending { get; private set; }
@@ -37,14 +38,14 @@ internal sealed class DeskCommands {
     /// A null sender ends any edit, as when the session closes.
     /// </summary>
     internal void Attach(Func<object, bool>? sender) {
-        lock (sync) { send = sender; DraftRequested = DraftReady = Pending = false; }
+        lock (sync) { send = sender; open = DraftRequested = DraftReady = Pending = false; }
     }
 
     internal bool RequestEdit() {
         lock (sync) {
             if (send is null || DraftRequested || DraftReady || Pending) return false;
             Result = "Drugi komputer nie odpowiedział na prośbę o edycję układu.";
-            return DraftRequested = send(new { type = "edit" });
+            return open = DraftRequested = send(new { type = "edit" });
         }
     }
 
@@ -59,9 +60,8 @@ internal sealed class DeskCommands {
 
     internal void EndEdit() {
         lock (sync) {
-            bool open = DraftRequested || DraftReady;
-            DraftRequested = DraftReady = false;
             if (open) send?.Invoke(new { type = "end_edit" });
+            open = DraftRequested = DraftReady = false;
         }
     }
 

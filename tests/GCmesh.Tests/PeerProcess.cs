@@ -60,6 +60,23 @@ internal static class Pointer {
         } finally { XCloseDisplay(display); }
     }
 
+    [DllImport("libXtst.so.6")] static extern int XTestFakeRelativeMotionEvent(nint display, int x, int y, nuint delay);
+    [DllImport("libXtst.so.6")] static extern int XTestFakeMotionEvent(nint display, int screen, int x, int y, nuint delay);
+    [DllImport("libXtst.so.6")] static extern int XTestFakeKeyEvent(nint display, uint keycode, int down, nuint delay);
+    [DllImport("libX11.so.6")] static extern int XFlush(nint display);
+
+    /// <summary>
+    /// Local input as a user's mouse and keyboard would give it: relative moves, keys by X code.
+    /// </summary>
+    internal static void Input(Action<nint> fake) {
+        nint display = XOpenDisplay(0);
+        try { fake(display); XFlush(display); } finally { XCloseDisplay(display); }
+        Thread.Sleep(50);
+    }
+    internal static void Warp(int x, int y) => Input(display => XTestFakeMotionEvent(display, -1, x, y, 0));
+    internal static void Move(int dx, int dy) => Input(display => XTestFakeRelativeMotionEvent(display, dx, dy, 0));
+    internal static void Key(uint keycode) => Input(display => { XTestFakeKeyEvent(display, keycode, 1, 0); XTestFakeKeyEvent(display, keycode, 0, 0); });
+
     internal static bool KeyDown(int keycode) {
         nint display = XOpenDisplay(0);
         try { byte[] keys = new byte[32]; XQueryKeymap(display, keys); return (keys[keycode / 8] & (1 << (keycode % 8))) != 0; }
