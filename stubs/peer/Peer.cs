@@ -144,7 +144,7 @@ static class Peer {
             if (address is null) Thread.Sleep(200);
         }
         connection = address is null ? 0 : Core.ci_stored_client_new(vault, address, device);
-        if (connection == 0) { Say("connect failed"); return; }
+        if (connection == 0) { Say("connect failed " + (address ?? "(not heard)")); return; }
         appId = device;
         clipboard = Core.ci_clipboard_new(connection, 1, true);
         Say("connected " + device);

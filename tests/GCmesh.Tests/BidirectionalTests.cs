@@ -17,6 +17,9 @@ public class BidirectionalTests {
     public async Task SharedEdgeHandsControlToThePeerAndReturnPlacesThePointer() {
         using var peer = new PeerProcess();
         var model = await Connected(peer);
+        // A key before any movement reports no position, so nothing is handed over.
+        Pointer.Key(38);
+        Assert.Throws<TimeoutException>(() => peer.Expect("capture", 800));
         Pointer.Warp(400, 300);
         Pointer.Move(-600, 0);
         Assert.Equal("capture 0 300", peer.Expect("capture"));
@@ -46,8 +49,7 @@ public class BidirectionalTests {
         peer.Expect("closed");
         Assert.True(TestEnvironment.WaitFor(() => model.Settings.paused && !model.Busy));
         Assert.False(Pointer.KeyDown(9));
-        Pointer.Warp(700, 700);
-        Assert.True(Pointer.Query() is (700, 700, 0));
+        Assert.True(Pointer.Free());
         await model.ShutdownAsync();
     }
 

@@ -77,6 +77,18 @@ internal static class Pointer {
     internal static void Move(int dx, int dy) => Input(display => XTestFakeRelativeMotionEvent(display, dx, dy, 0));
     internal static void Key(uint keycode) => Input(display => { XTestFakeKeyEvent(display, keycode, 1, 0); XTestFakeKeyEvent(display, keycode, 0, 0); });
 
+    [DllImport("libX11.so.6")] static extern int XGrabPointer(nint display, nint window, int ownerEvents, uint mask, int pointerMode, int keyboardMode, nint confine, nint cursor, nuint time);
+    [DllImport("libX11.so.6")] static extern int XGrabKeyboard(nint display, nint window, int ownerEvents, int pointerMode, int keyboardMode, nuint time);
+
+    /// <summary>
+    /// True when another client could grab pointer and keyboard, so nothing holds them.
+    /// </summary>
+    internal static bool Free() {
+        nint display = XOpenDisplay(0);
+        try { return XGrabPointer(display, XDefaultRootWindow(display), 0, 0, 1, 1, 0, 0, 0) == 0 && XGrabKeyboard(display, XDefaultRootWindow(display), 0, 1, 1, 0) == 0; }
+        finally { XCloseDisplay(display); }
+    }
+
     internal static bool KeyDown(int keycode) {
         nint display = XOpenDisplay(0);
         try { byte[] keys = new byte[32]; XQueryKeymap(display, keys); return (keys[keycode / 8] & (1 << (keycode % 8))) != 0; }

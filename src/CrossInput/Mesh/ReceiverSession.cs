@@ -57,6 +57,7 @@ internal sealed class ReceiverSession : IDisposable {
     double eventsPerSecond;
     ulong received, injected, sent, counted;
     int lastX, lastY;
+    (int X, int Y)? local;
     string lastError = "";
     volatile bool emergency;
 
@@ -233,9 +234,9 @@ internal sealed class ReceiverSession : IDisposable {
             _ => true
         };
         if (input.Kind != 1) return true;
-        // A motion without movement only reports whether anything is held.
-        if (input.A != 0 || input.B != 0) (lastX, lastY) = (input.X, input.Y);
-        return Send(new { type = "motion", x = lastX, y = lastY, clear = input.Clear });
+        // A motion without movement only reports whether anything is held, at the last position seen.
+        if (input.A != 0 || input.B != 0) local = (input.X, input.Y);
+        return local is not { } position || Send(new { type = "motion", x = position.X, y = position.Y, clear = input.Clear });
     }
 
     /// <summary>
