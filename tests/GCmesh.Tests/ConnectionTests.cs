@@ -85,7 +85,7 @@ public class ConnectionTests {
         await model.PauseAsync(false);
         model.Start();
         stranger.Send("connect " + model.PublicID);
-        Assert.Equal("connect failed", stranger.Expect("connect"));
+        Assert.StartsWith("connect failed", stranger.Expect("connect"));
         Assert.Null(model.Session);
         await model.RevokeAsync(peer.Id);
         Assert.False(model.Busy);

@@ -24,8 +24,7 @@ public class PairingTests {
         peer.Send("yes");
         model.Approve(true);
         Assert.Equal("paired " + model.PublicID, peer.Expect("pair"));
-        Assert.True(TestEnvironment.WaitFor(() => !model.PairingBusy));
-        Assert.Contains(model.Peers, item => item.device_id == peer.Id && item.IsActive);
+        Assert.True(TestEnvironment.WaitFor(() => !model.PairingBusy && model.Peers.Any(item => item.device_id == peer.Id && item.IsActive)));
 
         // The peer discoverable, this computer pairs with it from the nearby list.
         peer.Send("discoverable");
@@ -37,8 +36,7 @@ public class PairingTests {
         peer.Send("yes");
         model.Approve(true);
         peer.Expect("paired");
-        Assert.True(TestEnvironment.WaitFor(() => !model.PairingBusy));
-        Assert.Contains(peer.Id, model.Settings.windows_peers);
+        Assert.True(TestEnvironment.WaitFor(() => !model.PairingBusy && model.Settings.windows_peers.Contains(peer.Id)));
 
         await model.SelectPeerAsync(peer.Id);
         Assert.True(model.HasPairedSelection);
@@ -108,14 +106,15 @@ public class PairingTests {
         nint pairing = DiscoveryNative.ci_discovery_new(other, 4, 40001, false);
         nint self = DiscoveryNative.ci_discovery_new(own, 2, 40002, false);
         NearbyDevice[] heard = [];
-        Assert.True(TestEnvironment.WaitFor(() => (heard = browser.List()).Length == 2));
+        // Other tests' computers may still be heard; only these two announcements count.
+        Assert.True(TestEnvironment.WaitFor(() => (heard = browser.List().Where(device => device.device_id is var id && (id == own || id == other)).ToArray()).Length == 2));
         Assert.DoesNotContain(heard, device => device.device_id == own);
         var window = Assert.Single(heard, device => device.purpose == "pairing");
         Assert.Equal(["127.0.0.1:40001"], window.addresses);
         Assert.True(window.comparison_compatible && window.input_compatible);
         Assert.Empty(Assert.Single(heard, device => device.purpose == "presence").addresses);
         DiscoveryNative.ci_discovery_free(pairing);
-        Assert.True(TestEnvironment.WaitFor(() => browser.List().Length == 1, 8000));
+        Assert.True(TestEnvironment.WaitFor(() => browser.List().Count(device => device.device_id == other) == 1, 8000));
         DiscoveryNative.ci_discovery_free(presence);
         DiscoveryNative.ci_discovery_free(self);
     }

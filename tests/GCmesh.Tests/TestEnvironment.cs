@@ -17,13 +17,15 @@ internal static class TestEnvironment {
 
     [ModuleInitializer]
     internal static void Initialize() {
+        // As in Program.Main, Xlib learns of threads before any display opens.
+        CrossInput.Platform.X11.Init();
         if (TrySeconds > 0) return;
         foreach (var (name, folder) in new[] { ("XDG_CONFIG_HOME", "config"), ("XDG_DATA_HOME", "data"), ("XDG_RUNTIME_DIR", "run") }) {
             string path = Path.Combine(Root, folder);
             Directory.CreateDirectory(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-            Environment.SetEnvironmentVariable(name, path);
+            Set(name, path);
         }
-        Environment.SetEnvironmentVariable("QUAMELIA_ACCOUNT_ORIGIN", "http://127.0.0.1:1/");
+        Set("QUAMELIA_ACCOUNT_ORIGIN", "http://127.0.0.1:1/");
     }
 
     static CrossInput.Platform.LinuxDesktopSession? session;
@@ -49,7 +51,8 @@ internal static class TestEnvironment {
         peer.Send("yes");
         model.Approve(true);
         peer.Expect("paired");
-        WaitFor(() => !model.PairingBusy);
+        // The inline context finishes the pairing on another thread: wait for its last step.
+        WaitFor(() => !model.PairingBusy && model.Peers.Any(item => item.device_id == peer.Id));
         await model.SelectPeerAsync(peer.Id);
         return model;
     }
@@ -60,6 +63,16 @@ internal static class TestEnvironment {
     internal static void OpenLicence(WindowsAppModel model) {
         WaitFor(() => model.Account.License.State.DeviceKey.Length != 0);
         model.Account.License.Access.Replace(new DesktopLicenseState("active", (ulong)DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds(), true, true, ""));
+    }
+
+    [System.Runtime.InteropServices.DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
+
+    /// <summary>
+    /// The native libraries read the process environment, which the managed one does not change.
+    /// </summary>
+    internal static void Set(string name, string value) {
+        Environment.SetEnvironmentVariable(name, value);
+        setenv(name, value, 1);
     }
 
     internal static string Folder() => Directory.CreateTempSubdirectory("case-").FullName;

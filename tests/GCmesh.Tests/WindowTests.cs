@@ -83,4 +83,70 @@ public class WindowTests {
             SynchronizationContext.SetSynchronizationContext(null);
         });
     }
+
+    /// <summary>
+    /// Sets or reads the clipboard through xclip, pumping GTK meanwhile, since the program itself may
+    /// own the selection.
+    /// </summary>
+    static string Clipboard(string? text = null) {
+        var start = new System.Diagnostics.ProcessStartInfo("xclip", text is null ? "-selection clipboard -o" : "-selection clipboard -i") {
+            RedirectStandardInput = text is not null, RedirectStandardOutput = text is null, UseShellExecute = false };
+        using var process = System.Diagnostics.Process.Start(start)!;
+        if (text is not null) { process.StandardInput.Write(text); process.StandardInput.Close(); }
+        var output = text is null ? process.StandardOutput.ReadToEndAsync() : Task.FromResult(text);
+        Pump(() => process.HasExited && output.IsCompleted, 5000);
+        return output.Result;
+    }
+
+    [Fact]
+    public async Task ClipboardTextCrossesBothWaysUntilSyncIsTurnedOff() {
+        TestEnvironment.DesktopSession();
+        using var peer = new PeerProcess();
+        await (await TestEnvironment.PairedModel(peer, Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "gcmesh"))).ShutdownAsync();
+        await Task.Run(() => {
+            var context = Start();
+            var window = new MainWindow(context, false, WorkspacePage.Input, null);
+            var model = Field<WindowsAppModel>(window, "model");
+            Assert.True(Pump(() => model.Account.License.State.DeviceKey.Length != 0));
+            TestEnvironment.OpenLicence(model);
+            model.Start();
+            Assert.True(Pump(() => model.Busy));
+            peer.Send("connect " + model.PublicID);
+            Assert.True(Pump(() => Text(window, "clipboardStatus") == "Ready to sync text"));
+            // The first tick after sync is ready takes what the clipboard holds as its baseline.
+            Pump(() => false, 300);
+            Clipboard("from this computer");
+            string? line = null;
+            Assert.True(Pump(() => (line = Peek(peer, "clipboard ")) is not null));
+            Assert.Equal("clipboard from this computer", line);
+            string large = string.Concat(Enumerable.Repeat("0123456789", 20000));
+            Clipboard(large);
+            Assert.True(Pump(() => (line = Peek(peer, "clipboard ")) is not null));
+            Assert.Equal("clipboard " + large, line);
+            Clipboard(new string('x', 1024 * 1024 + 1));
+            Pump(() => false, 1500);
+            Assert.Null(Peek(peer, "clipboard "));
+
+            peer.Send("copy from the peer");
+            Assert.True(Pump(() => Clipboard() == "from the peer"));
+
+            model.SavePreferencesAsync(model.Settings.auto_connect, false);
+            Assert.True(Pump(() => Text(window, "clipboardStatus") == "Clipboard disabled on this computer"));
+            Clipboard("not shared");
+            // The peer hears of it through the next state frame.
+            Pump(() => false, 500);
+            peer.Send("copy not taken");
+            Assert.Equal("copy refused 4", peer.Expect("copy refused"));
+            Pump(() => false, 1000);
+            Assert.Null(Peek(peer, "clipboard "));
+            Assert.Equal("not shared", Clipboard());
+            window.Close();
+            Assert.True(Pump(() => !model.Busy));
+            SynchronizationContext.SetSynchronizationContext(null);
+        });
+    }
+
+    static string? Peek(PeerProcess peer, string prefix) {
+        try { return peer.Expect(prefix, 10); } catch (TimeoutException) { return null; }
+    }
 }
