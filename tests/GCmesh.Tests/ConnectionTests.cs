@@ -17,7 +17,7 @@ public class ConnectionTests {
         TestEnvironment.DesktopSession();
         var model = await TestEnvironment.PairedModel(peer, settings);
         TestEnvironment.OpenLicence(model);
-        Assert.True(model.CanStart);
+        Assert.True(TestEnvironment.WaitFor(() => model.CanStart, 3000), $"paired {model.HasPairedSelection}, gate {model.Gate.Available}, unlocked {LinuxDesktopSession.AllowsInput}");
         model.Start();
         peer.Send("connect " + model.PublicID);
         peer.Expect("connected");
