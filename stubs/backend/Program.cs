@@ -59,7 +59,8 @@ app.MapPost("/billing/portal", (HttpContext context) => Email(context) is null ?
 app.MapPost("/billing/checkout", (HttpContext context) => Email(context) is null ? Error(401, "unauthorized") : Results.Json(new { url = "https://checkout.stripe.com/c/pay/" + Random() }));
 app.MapGet("/entitlements/devices", (HttpContext context) => Email(context) is null ? Error(401, "unauthorized") : Results.Json(new { devices = Array.Empty<object>(), activation_limit = 5 }));
 app.MapGet("/entitlements/license", (HttpContext context) => Email(context) is null ? Error(401, "unauthorized") : Error(404, "not_found"));
-app.MapPost("/entitlements/{action:regex(^(activate|refresh)$)}", (HttpContext context) => Email(context) is null ? Error(401, "unauthorized") : Error(403, "license_required"));
+foreach (string action in new[] { "activate", "refresh" })
+    app.MapPost("/entitlements/" + action, (HttpContext context) => Email(context) is null ? Error(401, "unauthorized") : Error(403, "license_required"));
 app.MapPost("/entitlements/deactivate", (HttpContext context) => Email(context) is null ? Error(401, "unauthorized") : Results.Json(new { status = "noLicense" }));
 app.Run();
 
