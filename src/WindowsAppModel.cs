@@ -119,7 +119,7 @@ internal sealed class WindowsAppModel {
             if (locked) Gate.Suspend(1, Busy); else Gate.Restore(1);
         }
         if (displaysChanged) { displaysChanged = false; Gate.Restore(2); }
-        else if (Displays.Any(display => !DisplayTopology.IsCurrent(display))) {
+        else if (Displays.Any(display => { try { return !DisplayTopology.IsCurrent(display); } catch (InvalidOperationException) { return true; } })) {
             Gate.Suspend(2, Busy);
             try { Displays = DisplayTopology.Enumerate(); } catch (InvalidOperationException) { Displays = []; }
             displaysChanged = true;

@@ -60,7 +60,13 @@ public class WindowTests {
     public async Task PlainStartShowsThisComputerAndConnectsBehindTheLicence() {
         TestEnvironment.DesktopSession();
         using var peer = TestEnvironment.TrySeconds > 0 ? null : new PeerProcess();
-        if (peer is not null) await (await TestEnvironment.PairedModel(peer, Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "gcmesh"))).ShutdownAsync();
+        if (peer is not null) {
+            // A resumed connection (not paused) with "Connect automatically on launch" set.
+            var paired = await TestEnvironment.PairedModel(peer, Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "gcmesh"));
+            paired.Settings.paused = false;
+            await paired.SavePreferencesAsync(true);
+            await paired.ShutdownAsync();
+        }
         await Task.Run(() => {
             var context = Start();
             var window = new MainWindow(context, false, WorkspacePage.Overview, null);
@@ -72,7 +78,6 @@ public class WindowTests {
             else {
                 Assert.Equal(model.Displays[0].Name, Text(window, "localDisplaySummary").Split(' ')[0]);
                 Assert.True(Pump(() => Text(window, "peerTitle") == "Mac"));
-                typeof(MainWindow).GetMethod("ConnectWorkspace", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, null);
                 Assert.True(Pump(() => model.Busy));
                 peer.Send("connect " + model.PublicID);
                 Assert.True(Pump(() => Text(window, "sidebarState") == "Mac · Connected"));
