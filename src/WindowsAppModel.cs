@@ -139,7 +139,7 @@ internal sealed class WindowsAppModel {
         thread = new Thread(() => {
             string issue = "";
             try { ReceiverLoop.Run(this, vault, peer, ticket); }
-            catch (Exception error) when (error is IOException or InvalidOperationException or DllNotFoundException) { issue = "Nie można uruchomić odbiornika."; }
+            catch (Exception) { issue = "Nie można uruchomić odbiornika."; }
             context.Post(_ => {
                 if (loop != thread) return;
                 loop = null;

@@ -130,8 +130,8 @@ static bool write_private(const char *path, const void *data, size_t size) {
         if (mkdir(folder, 0700) != 0 && errno != EEXIST) return false;
         chmod(folder, 0700);
     }
-    snprintf(temporary, sizeof temporary, "%s.%d.tmp", path, (int)getpid());
-    int fd = open(temporary, O_WRONLY | O_CREAT | O_TRUNC | O_CLOEXEC, 0600);
+    snprintf(temporary, sizeof temporary, "%s.XXXXXX", path);
+    int fd = mkostemp(temporary, O_CLOEXEC);
     if (fd < 0) return false;
     const char *p = data;
     size_t left = size;

@@ -24,7 +24,8 @@ public class PairingTests {
         peer.Send("yes");
         model.Approve(true);
         Assert.Equal("paired " + model.PublicID, peer.Expect("pair"));
-        Assert.True(TestEnvironment.WaitFor(() => !model.PairingBusy && model.Peers.Any(item => item.device_id == peer.Id && item.IsActive)));
+        Assert.True(TestEnvironment.WaitFor(() => !model.PairingBusy && model.Message.Length != 0));
+        Assert.Contains(model.Peers, item => item.device_id == peer.Id && item.IsActive);
 
         // The peer discoverable, this computer pairs with it from the nearby list.
         peer.Send("discoverable");
@@ -36,7 +37,8 @@ public class PairingTests {
         peer.Send("yes");
         model.Approve(true);
         peer.Expect("paired");
-        Assert.True(TestEnvironment.WaitFor(() => !model.PairingBusy && model.Settings.windows_peers.Contains(peer.Id)));
+        Assert.True(TestEnvironment.WaitFor(() => !model.PairingBusy && model.Message.Length != 0));
+        Assert.Contains(peer.Id, model.Settings.windows_peers);
 
         await model.SelectPeerAsync(peer.Id);
         Assert.True(model.HasPairedSelection);
@@ -67,13 +69,12 @@ public class PairingTests {
         peer.Send("yes");
         model.Approve(false);
         Assert.Equal("pair failed", peer.Expect("pair"));
-        Assert.True(TestEnvironment.WaitFor(() => !model.PairingBusy));
-        Assert.NotEqual("", model.Message);
+        Assert.True(TestEnvironment.WaitFor(() => !model.PairingBusy && model.Message == "Pairing was not completed. Nothing was stored."));
 
         model.BeginPair(null, false);
         Assert.True(model.PairingBusy);
         model.CancelPair();
-        Assert.True(TestEnvironment.WaitFor(() => !model.PairingBusy));
+        Assert.True(TestEnvironment.WaitFor(() => !model.PairingBusy && model.Message.Length != 0));
         Assert.Equal(before, model.Peers.Length);
         await model.ShutdownAsync();
     }

@@ -51,8 +51,8 @@ internal static class TestEnvironment {
         peer.Send("yes");
         model.Approve(true);
         peer.Expect("paired");
-        // The inline context finishes the pairing on another thread: wait for its last step.
-        WaitFor(() => !model.PairingBusy && model.Peers.Any(item => item.device_id == peer.Id));
+        // The inline context finishes the pairing on another thread: its message is the last step.
+        WaitFor(() => !model.PairingBusy && model.Message.Length != 0);
         await model.SelectPeerAsync(peer.Id);
         return model;
     }

@@ -57,6 +57,19 @@ public class WindowTests {
     }
 
     [Fact]
+    public void NearbyStatusFollowsPurposeAndVersions() {
+        L10n.Configure("en");
+        var status = typeof(MainWindow).GetMethod("NearbyStatus", BindingFlags.NonPublic | BindingFlags.Static)!;
+        string Of(string purpose, bool comparison, bool input) =>
+            (string)status.Invoke(null, [new CrossInput.Discovery.NearbyDevice(new string('A', 64), "controller", purpose, [], false, comparison, input)])!;
+        Assert.Equal("Pairing window open", Of("pairing", true, false));
+        Assert.Equal("Incompatible pairing version", Of("pairing", false, true));
+        Assert.Equal("Open pairing on the other computer", Of("presence", true, true));
+        Assert.Equal("Receiver available", Of("input", false, true));
+        Assert.Equal("Compatible version required", Of("input", true, false));
+    }
+
+    [Fact]
     public async Task PlainStartShowsThisComputerAndConnectsBehindTheLicence() {
         TestEnvironment.DesktopSession();
         using var peer = TestEnvironment.TrySeconds > 0 ? null : new PeerProcess();
