@@ -185,8 +185,8 @@ internal sealed class ReceiverSession : IDisposable {
                 string id = message.TryGetProperty("display_id", out var display) ? display.GetString() ?? "" : "";
                 var target = model.Displays.FirstOrDefault(item => item.Id == id) ?? model.Displays.FirstOrDefault(item => item.Primary) ?? model.Displays[0];
                 pointer = new RemotePointer(target);
-                pointer.MoveAbsolute(Math.Clamp(Int(message, "x"), target.X, target.Right), Math.Clamp(Int(message, "y"), target.Y, target.Bottom));
                 (lastX, lastY) = (Math.Clamp(Int(message, "x"), target.X, target.Right), Math.Clamp(Int(message, "y"), target.Y, target.Bottom));
+                pointer.MoveAbsolute(lastX, lastY);
                 state = "active";
                 break;
             case "move":
