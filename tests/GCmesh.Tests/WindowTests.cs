@@ -37,6 +37,18 @@ public class WindowTests {
     static T Field<T>(MainWindow window, string name) => (T)typeof(MainWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
     static string Text(MainWindow window, string label) => Gtk.Text(gtk_label_get_text(Field<nint>(window, label)));
 
+    /// <summary>
+    /// A plain start's window with the licence gate opened by the test.
+    /// </summary>
+    static (MainWindow Window, WindowsAppModel Model) Plain(WorkspacePage page) {
+        var window = new MainWindow(Start(), false, page, null);
+        var model = Field<WindowsAppModel>(window, "model");
+        // The licence model's first local read closes the gate; the test opens it after that.
+        Assert.True(Pump(() => model.Account.License.State.DeviceKey.Length != 0));
+        TestEnvironment.OpenLicence(model);
+        return (window, model);
+    }
+
     [Fact]
     public void PreviewShowsDemoDataOnEveryPageInLightAndDark() {
         var context = Start();
@@ -81,12 +93,7 @@ public class WindowTests {
             await paired.ShutdownAsync();
         }
         await Task.Run(() => {
-            var context = Start();
-            var window = new MainWindow(context, false, WorkspacePage.Overview, null);
-            var model = Field<WindowsAppModel>(window, "model");
-            // The licence model's first local read closes the gate; the test opens it after that.
-            Assert.True(Pump(() => model.Account.License.State.DeviceKey.Length != 0));
-            TestEnvironment.OpenLicence(model);
+            var (window, model) = Plain(WorkspacePage.Overview);
             if (peer is null) Pump(() => false, TestEnvironment.TrySeconds * 1000);
             else {
                 Assert.Equal(model.Displays[0].Name, Text(window, "localDisplaySummary").Split(' ')[0]);
@@ -122,11 +129,7 @@ public class WindowTests {
         using var peer = new PeerProcess();
         await (await TestEnvironment.PairedModel(peer, Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME")!, "gcmesh"))).ShutdownAsync();
         await Task.Run(() => {
-            var context = Start();
-            var window = new MainWindow(context, false, WorkspacePage.Input, null);
-            var model = Field<WindowsAppModel>(window, "model");
-            Assert.True(Pump(() => model.Account.License.State.DeviceKey.Length != 0));
-            TestEnvironment.OpenLicence(model);
+            var (window, model) = Plain(WorkspacePage.Input);
             model.Start();
             Assert.True(Pump(() => model.Busy));
             peer.Send("connect " + model.PublicID);
