@@ -217,8 +217,7 @@ internal sealed class WindowsAppModel {
         pairing = operation;
         Pairing = new("waiting");
         Message = "";
-        var vaultNow = vault;
-        pairingTask = Task.Run(() => operation.Run(vaultNow, deviceId, address)).ContinueWith(task => context.Post(_ => {
+        pairingTask = Task.Run(() => operation.Run(vault, deviceId, address)).ContinueWith(task => context.Post(_ => {
             if (stopped) return;
             pairing = null;
             operation.Dispose();
