@@ -63,7 +63,7 @@ internal sealed class WindowsAppModel {
             var (settings, firstRun) = NativeSettings.LoadForLaunch(this.settingsPath);
             Settings = settings;
             if (firstRun) Settings.Save(this.settingsPath);
-        } catch (IOException) {
+        } catch (Exception error) when (error is IOException or System.Text.Json.JsonException) {
             Settings = new NativeSettings();
             issue = "Nie można odczytać pliku ustawień. Użyto ustawień domyślnych, a plik pozostał bez zmian.";
         }
@@ -107,8 +107,8 @@ internal sealed class WindowsAppModel {
         !Account.License.Access.Allows(Capability.Input) ? "Sterowanie wymaga aktywnej licencji." : "Gotowy do połączenia.");
 
     /// <summary>
-    /// Reads the vault, nearby devices and the suspend reasons, and starts again when a suspended
-    /// connection may resume.
+    /// Reads the vault, nearby devices and the suspend reasons, starts again when a suspended
+    /// connection may resume, and retries a pending activation.
     /// </summary>
     public Task RefreshAsync() {
         if (preview) return Task.CompletedTask;
@@ -127,7 +127,9 @@ internal sealed class WindowsAppModel {
         if (networkChanged) { networkChanged = false; Gate.Restore(3); }
         if (Gate.ResumePending && CanStart) Start();
         if (!Busy) Status = IdleStatus();
-        return Task.CompletedTask;
+        // The signed-in account is handed on again, so that a refused activation is retried once its
+        // cooldown has passed.
+        return Account.Info is { } info && !Account.Busy ? Account.License.SignedInAsync(info.Id) : Task.CompletedTask;
     }
 
     public void Start() {

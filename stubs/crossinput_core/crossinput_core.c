@@ -691,7 +691,10 @@ bool ci_clipboard_receive(clipboard *s, const uint8_t *data, size_t size) {
     bool ok = true;
     pthread_mutex_lock(&s->lock);
     if (data[1] == 1) {
-        if (length != 1) ok = false; else s->peer_state = body[0] != 0;
+        /* A side whose known peer state changes answers once with its own, so a session opened
+           again during a connection learns the peer's state. */
+        if (length != 1) ok = false;
+        else if ((body[0] != 0) != s->peer_state) { s->peer_state = body[0] != 0; uint8_t own = s->enabled; queue_frame(s, 1, &own, 1); }
     } else if (s->partial_size + length > CLIP_MAX) {
         free(s->partial); s->partial = NULL; s->partial_size = 0;
     } else {

@@ -20,6 +20,13 @@ public class BidirectionalTests {
         // A key before any movement reports no position, so nothing is handed over.
         Pointer.Key(38);
         Assert.Throws<TimeoutException>(() => peer.Expect("capture", 800));
+        // The peer driving this computer to its edge is not this computer reaching it.
+        Pointer.Warp(400, 300);
+        peer.Send("enter 0 500");
+        Assert.Throws<TimeoutException>(() => peer.Expect("capture", 800));
+        peer.Send("move 10 0");
+        peer.Send("leave");
+        Assert.True(TestEnvironment.WaitFor(() => model.Session?.State == "authenticated"));
         Pointer.Warp(400, 300);
         Pointer.Move(-600, 0);
         Assert.Equal("capture 0 300", peer.Expect("capture"));

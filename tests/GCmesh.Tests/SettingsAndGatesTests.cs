@@ -24,13 +24,15 @@ public class SettingsAndGatesTests {
 
     [Fact]
     public async Task UnreadableSettingsAreKeptAndReported() {
-        string path = Path.Combine(TestEnvironment.Folder(), "settings.json");
-        File.WriteAllText(path, "{\"language\": \"pl\"");
-        var model = new WindowsAppModel(new InlineContext(), false, path, "http://127.0.0.1:1/");
-        Assert.Equal("{\"language\": \"pl\"", File.ReadAllText(path));
-        Assert.Equal("auto", model.Settings.language);
-        Assert.NotEqual("", model.Message);
-        await model.ShutdownAsync();
+        foreach (string text in new[] { "{\"language\": \"pl\"", "{\"language\": \"pl\", \"auto_connect\": \"yes\"}", "{\"language\": \"pl\", \"scroll_scale_permille\": -1}" }) {
+            string path = Path.Combine(TestEnvironment.Folder(), "settings.json");
+            File.WriteAllText(path, text);
+            var model = new WindowsAppModel(new InlineContext(), false, path, "http://127.0.0.1:1/");
+            Assert.Equal(text, File.ReadAllText(path));
+            Assert.Equal("auto", model.Settings.language);
+            Assert.NotEqual("", model.Message);
+            await model.ShutdownAsync();
+        }
     }
 
     [Theory]

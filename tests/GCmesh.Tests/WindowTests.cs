@@ -161,6 +161,16 @@ public class WindowTests {
             Pump(() => false, 1000);
             Assert.Null(Peek(peer, "clipboard "));
             Assert.Equal("not shared", Clipboard());
+
+            // Turned back on during the same connection, sync learns the peer's state again.
+            model.SavePreferencesAsync(model.Settings.auto_connect, true);
+            Assert.True(Pump(() => Text(window, "clipboardStatus") == "Ready to sync text"));
+            Pump(() => false, 300);
+            Clipboard("shared again");
+            Assert.True(Pump(() => (line = Peek(peer, "clipboard ")) is not null));
+            Assert.Equal("clipboard shared again", line);
+            peer.Send("copy back from the peer");
+            Assert.True(Pump(() => Clipboard() == "back from the peer"));
             window.Close();
             Assert.True(Pump(() => !model.Busy));
             SynchronizationContext.SetSynchronizationContext(null);

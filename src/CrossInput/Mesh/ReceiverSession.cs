@@ -222,8 +222,8 @@ internal sealed class ReceiverSession : IDisposable {
     }
 
     /// <summary>
-    /// Runs on the capture thread. While sending, input goes to the peer; otherwise only the pointer
-    /// position is forwarded so the peer can see it reach the shared edge.
+    /// Runs on the capture thread. While sending, input goes to the peer; while neither side drives, only
+    /// the pointer position is forwarded so the peer can see it reach the shared edge.
     /// </summary>
     bool Publish(CapturedInput input) {
         if (state == "sending") return input.Kind switch {
@@ -236,7 +236,7 @@ internal sealed class ReceiverSession : IDisposable {
         if (input.Kind != 1) return true;
         // A motion without movement only reports whether anything is held, at the last position seen.
         if (input.A != 0 || input.B != 0) local = (input.X, input.Y);
-        return local is not { } position || Send(new { type = "motion", x = position.X, y = position.Y, clear = input.Clear });
+        return state != "authenticated" || local is not { } position || Send(new { type = "motion", x = position.X, y = position.Y, clear = input.Clear });
     }
 
     /// <summary>
