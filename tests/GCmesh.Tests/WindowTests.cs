@@ -11,6 +11,11 @@ public class WindowTests {
     [DllImport("libgtk-3.so.0")] static extern int gtk_main_iteration_do(int blocking);
     [DllImport("libgtk-3.so.0")] static extern nint gtk_label_get_text(nint label);
     static bool initialized;
+    /// <summary>
+    /// A closed window's GLib tick is removed only on its next call, so every window stays reachable
+    /// for the run, as the program's one window does.
+    /// </summary>
+    static readonly List<MainWindow> windows = [];
 
     static GtkContext Start() {
         if (!initialized) {
@@ -42,6 +47,7 @@ public class WindowTests {
     /// </summary>
     static (MainWindow Window, WindowsAppModel Model) Plain(WorkspacePage page) {
         var window = new MainWindow(Start(), false, page, null);
+        windows.Add(window);
         var model = Field<WindowsAppModel>(window, "model");
         // The licence model's first local read closes the gate; the test opens it after that.
         Assert.True(Pump(() => model.Account.License.State.DeviceKey.Length != 0));
@@ -55,6 +61,7 @@ public class WindowTests {
         foreach (string theme in new[] { "light", "dark" })
             foreach (WorkspacePage page in Enum.GetValues<WorkspacePage>()) {
                 var window = new MainWindow(context, true, page, theme);
+                windows.Add(window);
                 Pump(() => false, 50);
                 var model = Field<WindowsAppModel>(window, "model");
                 Assert.Equal(theme == "dark", Field<WorkspaceStyle>(window, "style").Dark);
