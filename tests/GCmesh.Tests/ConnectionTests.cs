@@ -3,11 +3,12 @@ using CrossInput.Platform;
 using Xunit;
 
 public class ConnectionTests {
+    [DllImport("libX11.so.6")] static extern nint XOpenDisplay(nint name);
     [DllImport("libX11.so.6")] static extern int XForceScreenSaver(nint display, int mode);
     [DllImport("libX11.so.6")] static extern int XCloseDisplay(nint display);
 
     static void ScreenSaver(bool on) {
-        nint display = Pointer.Open();
+        nint display = XOpenDisplay(0);
         XForceScreenSaver(display, on ? 1 : 0);
         XCloseDisplay(display);
     }

@@ -52,17 +52,8 @@ internal static class Pointer {
     [DllImport("libX11.so.6")] static extern int XQueryPointer(nint display, nint window, out nint root, out nint child, out int rootX, out int rootY, out int x, out int y, out uint mask);
     [DllImport("libX11.so.6")] static extern int XQueryKeymap(nint display, byte[] keys);
 
-    /// <summary>
-    /// A connection can be refused for a moment while the server is busy; a null display would crash
-    /// the test host, so opening is tried again for up to two seconds.
-    /// </summary>
-    internal static nint Open() {
-        for (int attempt = 0; attempt < 100; attempt++, Thread.Sleep(20)) if (XOpenDisplay(0) is var display and not 0) return display;
-        throw new InvalidOperationException("The test display cannot be opened");
-    }
-
     internal static (int X, int Y, uint Buttons) Query() {
-        nint display = Open();
+        nint display = XOpenDisplay(0);
         try {
             XQueryPointer(display, XDefaultRootWindow(display), out _, out _, out int x, out int y, out _, out _, out uint mask);
             return (x, y, mask);
@@ -78,7 +69,7 @@ internal static class Pointer {
     /// Local input as a user's mouse and keyboard would give it: relative moves, keys by X code.
     /// </summary>
     internal static void Input(Action<nint> fake) {
-        nint display = Open();
+        nint display = XOpenDisplay(0);
         try { fake(display); XFlush(display); } finally { XCloseDisplay(display); }
         Thread.Sleep(50);
     }
@@ -93,13 +84,13 @@ internal static class Pointer {
     /// True when another client could grab pointer and keyboard, so nothing holds them.
     /// </summary>
     internal static bool Free() {
-        nint display = Open();
+        nint display = XOpenDisplay(0);
         try { return XGrabPointer(display, XDefaultRootWindow(display), 0, 0, 1, 1, 0, 0, 0) == 0 && XGrabKeyboard(display, XDefaultRootWindow(display), 0, 1, 1, 0) == 0; }
         finally { XCloseDisplay(display); }
     }
 
     internal static bool KeyDown(int keycode) {
-        nint display = Open();
+        nint display = XOpenDisplay(0);
         try { byte[] keys = new byte[32]; XQueryKeymap(display, keys); return (keys[keycode / 8] & (1 << (keycode % 8))) != 0; }
         finally { XCloseDisplay(display); }
     }
