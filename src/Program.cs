@@ -84,8 +84,10 @@ internal class Program
         using (lease)
         using (new LinuxDesktopSession())
         {
-            new MainWindow(context, preview, page, theme);
+            // The window holds the delegates GTK calls, so it stays reachable until the loop ends.
+            var window = new MainWindow(context, preview, page, theme);
             Gtk.gtk_main();
+            GC.KeepAlive(window);
         }
         return 0;
     }
