@@ -87,6 +87,8 @@ internal sealed class PelmevelCoreAuth : IDisposable {
         }
     }
 
+    static AccountInfo Read(JsonElement user) => new(user.GetProperty("id").GetString() ?? "", user.GetProperty("email").GetString() ?? "");
+
     AccountInfo Accept(byte[] response) {
         using var document = JsonDocument.Parse(response);
         var root = document.RootElement;
@@ -94,7 +96,7 @@ internal sealed class PelmevelCoreAuth : IDisposable {
         var user = root.GetProperty("user");
         store.Save(System.Text.Encoding.UTF8.GetBytes(value));
         token = value;
-        return User = new AccountInfo(user.GetProperty("id").GetString() ?? "", user.GetProperty("email").GetString() ?? "");
+        return User = Read(user);
     }
 
     internal async Task<AccountInfo> SignInAsync(string email, string password) =>
@@ -140,7 +142,7 @@ internal sealed class PelmevelCoreAuth : IDisposable {
         catch (AccountFailure error) when (error.Code != "unreachable") { store.Clear(); return null; }
         using var document = JsonDocument.Parse(response);
         token = value;
-        return User = new AccountInfo(document.RootElement.GetProperty("id").GetString() ?? "", document.RootElement.GetProperty("email").GetString() ?? "");
+        return User = Read(document.RootElement);
     }
 
     internal async Task SignOutAsync() {

@@ -638,6 +638,12 @@ static void queue_frame(clipboard *s, uint8_t type, const uint8_t *data, size_t 
     s->tail = f;
 }
 
+/* This side's state frame: 1 while sync is enabled here. */
+static void queue_state(clipboard *s) {
+    uint8_t state = s->enabled ? 1 : 0;
+    queue_frame(s, 1, &state, 1);
+}
+
 void *ci_clipboard_new(connection *c, uint8_t version, bool enabled) {
     if (!c || version != 1) return NULL;
     clipboard *s = calloc(1, sizeof *s);
@@ -646,8 +652,7 @@ void *ci_clipboard_new(connection *c, uint8_t version, bool enabled) {
     s->enabled = enabled;
     s->peer_caps = -1;
     s->peer_state = -1;
-    uint8_t state = enabled ? 1 : 0;
-    queue_frame(s, 1, &state, 1);
+    queue_state(s);
     return s;
 }
 
@@ -694,7 +699,7 @@ bool ci_clipboard_receive(clipboard *s, const uint8_t *data, size_t size) {
         /* A side whose known peer state changes answers once with its own, so a session opened
            again during a connection learns the peer's state. */
         if (length != 1) ok = false;
-        else if ((body[0] != 0) != s->peer_state) { s->peer_state = body[0] != 0; uint8_t own = s->enabled; queue_frame(s, 1, &own, 1); }
+        else if ((body[0] != 0) != s->peer_state) { s->peer_state = body[0] != 0; queue_state(s); }
     } else if (s->partial_size + length > CLIP_MAX) {
         free(s->partial); s->partial = NULL; s->partial_size = 0;
     } else {
