@@ -30,7 +30,10 @@ public class ConnectionTests {
     public async Task PeerDrivesThisComputerThenPauseHoldsAfterRestart() {
         using var peer = new PeerProcess();
         string settings = TestEnvironment.Folder();
+        // An older injector disposed after the session built its own leaves the session's in use.
+        var older = new X11InputInjector();
         var model = await Connected(peer, settings);
+        older.Dispose();
         Assert.True(TestEnvironment.WaitFor(() => model.Session?.Screens.Any(screen => screen.Name == "MacBook Pro") == true));
         Assert.NotNull(model.Session!.Desk);
         Assert.False(model.Settings.paused);
@@ -114,6 +117,11 @@ public class ConnectionTests {
         peer.Expect("connected");
         Assert.True(TestEnvironment.WaitFor(() => model.ConnectionPhase == "connected"));
         await model.ShutdownAsync();
+
+        // A second Dispose, as with a using block plus an explicit one, returns.
+        var session = new LinuxDesktopSession();
+        session.Dispose();
+        Assert.True(Task.Run(session.Dispose).Wait(3000));
     }
 
     [Fact]

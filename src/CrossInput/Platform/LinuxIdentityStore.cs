@@ -173,9 +173,8 @@ internal sealed class LinuxDesktopSession : IDisposable
     {
         using var stopped = new ManualResetEvent(false);
         // Waiting for running callbacks keeps a late tick from setting the flag back after it is
-        // cleared.
-        timer.Dispose(stopped);
-        stopped.WaitOne();
+        // cleared. A timer already disposed never signals, so a second Dispose does not wait.
+        if (timer.Dispose(stopped)) stopped.WaitOne();
         Volatile.Write(ref unlocked, 0);
     }
 }

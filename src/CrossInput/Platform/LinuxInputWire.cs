@@ -10,7 +10,8 @@ internal sealed class X11InputInjector : IDisposable
 {
     private readonly XDisplay display = X11.Open();
     /// <summary>
-    /// The most recently constructed injector serves every static call, and Dispose clears it.
+    /// The most recently constructed injector serves every static call, and Dispose clears it
+    /// only while it is still that injector.
     /// </summary>
     private static X11InputInjector? current;
     private int verticalRemainder;
@@ -65,7 +66,7 @@ internal sealed class X11InputInjector : IDisposable
     }
     public void Dispose()
     {
-        current = null;
+        Interlocked.CompareExchange(ref current, null, this);
         display.Dispose();
     }
 }
