@@ -154,28 +154,28 @@ namespace CrossInput.Platform
                 if (x != 0 || y != 0) gate.Publish(new CapturedInput(1, x, y, 0, input.X, input.Y, IsClear, timestamp));
                 return;
             }
-            var touch = input.Kind is >= 2 and <= 3; var measureAggregate = input.Kind is 2 or 4; var physical = input.Detail + (touch ? 0 : 256);
-            if (!touch && input.Detail is >= 4 and <= 7)
+            var keyboard = input.Kind is >= 2 and <= 3; var press = input.Kind is 2 or 4; var physical = input.Detail + (keyboard ? 0 : 256);
+            if (!keyboard && input.Detail is >= 4 and <= 7)
             {
                 // Only presses produce a wheel event, at ±120 per step; releases and ungrabbed
                 // wheel input are dropped and never recorded as held.
-                if (measureAggregate && grabbed && gate.CanSuppress)
+                if (press && grabbed && gate.CanSuppress)
                 {
-                    int deltaX = input.Detail == 4 ? 120 : input.Detail == 5 ? -120 : 0, deltaY = input.Detail == 7 ? 120 : input.Detail == 6 ? -120 : 0;
-                    gate.Publish(new CapturedInput(4, deltaX, deltaY, 0, 0, 0, IsClear, timestamp));
+                    int vertical = input.Detail == 4 ? 120 : input.Detail == 5 ? -120 : 0, horizontal = input.Detail == 7 ? 120 : input.Detail == 6 ? -120 : 0;
+                    gate.Publish(new CapturedInput(4, vertical, horizontal, 0, 0, 0, IsClear, timestamp));
                 }
                 return;
             }
             // A press already recorded as held is dropped, so repeats are never published.
-            if (measureAggregate && !held.Add((input.Source, physical))) return;
-            if (!measureAggregate)
+            if (press && !held.Add((input.Source, physical))) return;
+            if (!press)
             {
                 held.Remove((input.Source, physical));
                 // Also drop the record seeded with source 0 at startup.
                 held.Remove((0, physical));
             }
             Volatile.Write(ref heldCount, held.Count);
-            if (touch && measureAggregate && input.Detail == 9)
+            if (keyboard && press && input.Detail == 9)
             {
                 var now = Environment.TickCount64;
                 // Each press within 1000 ms of the previous one extends the run. Presses at 0, 600
@@ -190,19 +190,19 @@ namespace CrossInput.Platform
                 if (gate.CanForwardMotion) gate.Publish(new CapturedInput(1, 0, 0, 0, 0, 0, IsClear, timestamp));
                 return;
             }
-            if (touch && PhysicalKeys.FromX11.TryGetValue(input.Detail, out var key))
+            if (keyboard && PhysicalKeys.FromX11.TryGetValue(input.Detail, out var key))
             {
                 // Keys 224 to 227 carry modifier 1, keys 228 to 231 carry 2, and all other keys
                 // carry 0.
                 var modifier = key is >= 224 and <= 227 ? 1 : key is >= 228 and <= 231 ? 2 : 0;
-                gate.Publish(new CapturedInput(5, key, modifier, measureAggregate ? 1 : 0, 0, 0, IsClear, timestamp));
+                gate.Publish(new CapturedInput(5, key, modifier, press ? 1 : 0, 0, 0, IsClear, timestamp));
                 return;
             }
-            if (!touch && input.Detail is >= 1 and <= 3)
+            if (!keyboard && input.Detail is >= 1 and <= 3)
             {
                 // X11 button 3 (right) is sent as 2 and button 2 (middle) as 3.
                 var button = input.Detail == 1 ? 1 : input.Detail == 3 ? 2 : 3;
-                gate.Publish(new CapturedInput(3, button, measureAggregate ? 1 : 0, 0, 0, 0, IsClear, timestamp));
+                gate.Publish(new CapturedInput(3, button, press ? 1 : 0, 0, 0, 0, IsClear, timestamp));
             }
         }
         private static double Fraction(double value, out int whole)
