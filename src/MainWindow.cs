@@ -192,10 +192,9 @@ internal sealed class MainWindow
         var brand = WorkspaceWidgets.Row(sidebar, 10);
         var logo = WorkspaceWidgets.Added(brand, WorkspaceWidgets.Box(true, 0, "workspace-logo"), false);
         Gtk.gtk_widget_set_size_request(logo, 56, 56);
-        // 3 is GTK_ALIGN_CENTER.
-        Gtk.gtk_widget_set_valign(logo, 3);
+        Gtk.gtk_widget_set_valign(logo, WorkspaceWidgets.Center);
         var names = WorkspaceWidgets.Added(brand, WorkspaceWidgets.Box(true, 3), true);
-        Gtk.gtk_widget_set_valign(names, 3);
+        Gtk.gtk_widget_set_valign(names, WorkspaceWidgets.Center);
         WorkspaceWidgets.AddText(names, "QuameLia", "brand", false);
         WorkspaceWidgets.AddText(names, "by TelroZo",
             "small secondary", false);
@@ -203,7 +202,7 @@ internal sealed class MainWindow
         WorkspaceWidgets.Added(computer, WorkspaceWidgets.Styled(
             WorkspaceWidgets.Icon("computer-symbolic", 18), "device-icon"), false);
         var identity = WorkspaceWidgets.Added(computer, WorkspaceWidgets.Box(true, 4), true);
-        Gtk.gtk_widget_set_valign(identity, 3);
+        Gtk.gtk_widget_set_valign(identity, WorkspaceWidgets.Center);
         Ellipsize(WorkspaceWidgets.AddText(identity, ComputerName, "small semibold", false));
         WorkspaceWidgets.AddText(identity, Tr("Linux · To urządzenie", "Linux · This device"),
             "caption secondary", false);
@@ -244,7 +243,7 @@ internal sealed class MainWindow
         var status = WorkspaceWidgets.Row(state, 10);
         sidebarDot = WorkspaceWidgets.Added(status, WorkspaceWidgets.Box(false, 0, "dot"), false);
         Gtk.gtk_widget_set_size_request(sidebarDot, 8, 8);
-        Gtk.gtk_widget_set_valign(sidebarDot, 3);
+        Gtk.gtk_widget_set_valign(sidebarDot, WorkspaceWidgets.Center);
         var session = WorkspaceWidgets.Added(status, WorkspaceWidgets.Box(true, 4), true);
         sidebarState = WorkspaceWidgets.AddText(session, "", "small semibold", false);
         sidebarDetail = WorkspaceWidgets.AddText(session, "", "caption secondary", false);
@@ -458,8 +457,8 @@ internal sealed class MainWindow
     {
         var button = WorkspaceWidgets.Styled(Gtk.gtk_button_new_with_label(label), "workspace-button");
         if (appearance is not null) Gtk.Style(button, appearance);
-        Gtk.gtk_widget_set_halign(button, 1);  // GTK_ALIGN_START
-        Gtk.gtk_widget_set_valign(button, 1);
+        Gtk.gtk_widget_set_halign(button, WorkspaceWidgets.Start);
+        Gtk.gtk_widget_set_valign(button, WorkspaceWidgets.Start);
         Observe(button, "clicked", new Gtk.Signal((_, _) =>
         {
             if (!preview || worksInPreview) action();
@@ -758,8 +757,8 @@ internal sealed class MainWindow
         }));
 
         displayEmpty = WorkspaceWidgets.Box(true, 9);
-        Gtk.gtk_widget_set_halign(displayEmpty, 3);  // GTK_ALIGN_CENTER
-        Gtk.gtk_widget_set_valign(displayEmpty, 3);
+        Gtk.gtk_widget_set_halign(displayEmpty, WorkspaceWidgets.Center);
+        Gtk.gtk_widget_set_valign(displayEmpty, WorkspaceWidgets.Center);
         WorkspaceWidgets.Added(displayEmpty, WorkspaceWidgets.Styled(
             WorkspaceWidgets.Icon("video-display-symbolic", 30), "muted"), false);
         CenterText(WorkspaceWidgets.AddText(displayEmpty,
@@ -770,7 +769,7 @@ internal sealed class MainWindow
             "small secondary", false));
         connectDisplays = Button(displayEmpty, Tr("Połącz z drugim komputerem",
             "Connect to the other computer"), () => Run(ConnectWorkspace), "primary");
-        Gtk.gtk_widget_set_halign(connectDisplays, 3);
+        Gtk.gtk_widget_set_halign(connectDisplays, WorkspaceWidgets.Center);
         localDisplaySummary = WorkspaceWidgets.AddText(displayEmpty, "", "small secondary", false);
         CenterText(localDisplaySummary);
         Gtk.gtk_overlay_add_overlay(displayCanvas, displayEmpty);
@@ -939,7 +938,7 @@ internal sealed class MainWindow
             nint button = WorkspaceWidgets.Styled(Gtk.gtk_button_new(), "display-tile");
             if (identity.device_id == model.PublicID) Gtk.Style(button, "local");
             nint content = WorkspaceWidgets.Box(true, 5);
-            Gtk.gtk_widget_set_valign(content, 3);
+            Gtk.gtk_widget_set_valign(content, WorkspaceWidgets.Center);
             Gtk.gtk_container_add(button, content);
             WorkspaceWidgets.Added(content, WorkspaceWidgets.Icon("video-display-symbolic", 23), false);
             nint name = WorkspaceWidgets.AddText(content, "", "card-title", false);
@@ -1166,11 +1165,11 @@ internal sealed class MainWindow
         nint status = WorkspaceWidgets.Added(statusRow,
             WorkspaceWidgets.Box(false, 5, "connection-pill"), false);
         sessionDot = WorkspaceWidgets.Added(status, WorkspaceWidgets.Box(false, 0, "dot"), false);
-        Gtk.gtk_widget_set_valign(sessionDot, 3);
+        Gtk.gtk_widget_set_valign(sessionDot, WorkspaceWidgets.Center);
         sessionState = WorkspaceWidgets.AddText(status, "", "small semibold secondary", false);
         WorkspaceWidgets.Spacer(statusRow);
         direction = WorkspaceWidgets.AddText(statusRow, "", "small secondary route-pill", false);
-        Gtk.gtk_widget_set_valign(direction, 3);
+        Gtk.gtk_widget_set_valign(direction, WorkspaceWidgets.Center);
 
         nint computers = WorkspaceWidgets.Row(card, 10);
         var (localCard, localBrand, localName, localInfo, localMapping) =
@@ -1178,7 +1177,7 @@ internal sealed class MainWindow
         nint routeArrow = WorkspaceWidgets.Text("⇄", "route-arrow focus-color", false);
         CenterText(routeArrow);
         Gtk.gtk_widget_set_size_request(routeArrow, 30, -1);
-        Gtk.gtk_widget_set_valign(routeArrow, 3);
+        Gtk.gtk_widget_set_valign(routeArrow, WorkspaceWidgets.Center);
         WorkspaceWidgets.Added(computers, routeArrow, false);
         var (peerCard, peerKind, peerTitleLabel, peerInfo, peerMapping) =
             ComputerTile(computers, false);
@@ -1222,7 +1221,7 @@ internal sealed class MainWindow
         Ellipsize(name);
         var details = WorkspaceWidgets.AddText(card, "", "small secondary", false);
         var mapping = WorkspaceWidgets.AddText(card, "", "caption semibold computer-pill", false);
-        Gtk.gtk_widget_set_halign(mapping, 1);
+        Gtk.gtk_widget_set_halign(mapping, WorkspaceWidgets.Start);
         WorkspaceWidgets.Spacer(card);
         return (card, brand, name, details, mapping);
     }
@@ -1631,14 +1630,14 @@ internal sealed class MainWindow
         WorkspaceWidgets.AddText(text, title, "semibold", false);
         WorkspaceWidgets.AddText(text, detail, "small secondary", false);
         nint value = WorkspaceWidgets.AddText(row, "", "small semibold secondary", false);
-        Gtk.gtk_widget_set_valign(value, 3);
+        Gtk.gtk_widget_set_valign(value, WorkspaceWidgets.Center);
         return value;
     }
 
     private nint Link(nint parent, string text, string url)
     {
         nint link = WorkspaceWidgets.Styled(Gtk.gtk_link_button_new_with_label(url, text), "workspace-link");
-        Gtk.gtk_widget_set_halign(link, 1);
+        Gtk.gtk_widget_set_halign(link, WorkspaceWidgets.Start);
         Gtk.Sensitive(link, !preview);
         return WorkspaceWidgets.Added(parent, link, false);
     }
