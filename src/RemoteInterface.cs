@@ -19,9 +19,9 @@ internal sealed record BuildInformation(string Version, string Build, string Bui
                 if (value != null && !string.IsNullOrWhiteSpace(value.Version) && !string.IsNullOrWhiteSpace(value.Build) && DateTimeOffset.TryParse(value.BuildDateUtc, out _)) return value;
             }
         } catch (Exception exception) when (exception is IOException or System.Text.Json.JsonException or UnauthorizedAccessException) { }
-        var name = System.Reflection.Assembly.GetEntryAssembly();
+        var assembly = System.Reflection.Assembly.GetEntryAssembly();
         // The placeholders use the language active when Current is first read.
-        return new(name?.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? L10n.T("Nieznana"), name?.GetName().Version?.ToString() ?? L10n.T("Nieznany"), L10n.T("Brak metadanych kompilacji"));
+        return new(assembly?.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? L10n.T("Nieznana"), assembly?.GetName().Version?.ToString() ?? L10n.T("Nieznany"), L10n.T("Brak metadanych kompilacji"));
     }
 }
 

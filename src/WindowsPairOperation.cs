@@ -86,11 +86,11 @@ internal sealed class WindowsPairOperation(Action<PairViewState> publish) : IDis
     };
     try {
       byte[] generated = new byte[65];
-      nint source = AppNative.ci_pair_compare(vault.Handle, address ?? "auto:49056", expectedPeer, address is null, 0, callback, generated, (nuint)generated.Length, control);
+      nint written = AppNative.ci_pair_compare(vault.Handle, address ?? "auto:49056", expectedPeer, address is null, 0, callback, generated, (nuint)generated.Length, control);
       // Keeps the delegate reachable until the native call that invokes it returns.
       GC.KeepAlive(callback);
       // Only a result of exactly 64 bytes is treated as the peer identity.
-      return source == 64 ? Encoding.UTF8.GetString(generated, 0, 64) : null;
+      return written == 64 ? Encoding.UTF8.GetString(generated, 0, 64) : null;
     } finally {
       // The advertisement is freed whether pairing succeeded, failed or threw.
       if (advertisement != 0) DiscoveryNative.ci_discovery_free(advertisement);
