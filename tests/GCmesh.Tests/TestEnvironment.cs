@@ -17,8 +17,11 @@ internal static class TestEnvironment {
 
     [ModuleInitializer]
     internal static void Initialize() {
-        // As in Program.Main, Xlib learns of threads before any display opens.
+        // As in Program.Main, Xlib learns of threads before any display opens, and GTK's display
+        // then stays open: while it does, libXext never frees its shared record of displays, which
+        // threads opening and closing their own displays would otherwise race on.
         CrossInput.Platform.X11.Init();
+        Gtk.gtk_init_check(0, 0);
         if (TrySeconds > 0) return;
         foreach (var (name, folder) in new[] { ("XDG_CONFIG_HOME", "config"), ("XDG_DATA_HOME", "data"), ("XDG_RUNTIME_DIR", "run") }) {
             string path = Path.Combine(Root, folder);
