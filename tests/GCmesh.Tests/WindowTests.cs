@@ -19,7 +19,6 @@ public class WindowTests {
 
     static GtkContext Start() {
         if (!initialized) {
-            X11.Init();
             Assert.NotEqual(0, Gtk.gtk_init_check(0, 0));
             LinuxClipboard.Initialize();
             initialized = true;
